@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="VpMediaService.asmx.cs" Class="VerticalPlatformMedia.VpMediaService" %>
