@@ -95,8 +95,8 @@ namespace VerticalPlatformMedia.Tests
             }
 
             Assert.Equal("a,ab,b,c", Files("browse"));
-            Assert.Equal("ab,2", Values(Call("GetFilteredFiles", folder, 1, 1, "A")));
-            Assert.Equal("abd,ad,bd,4", Values(Call("GetFilteredFolders", folder, 3, 0, "")));
+            Assert.Equal("c,4", Values(Call("GetFilteredFiles", folder, 3, 1, "")));
+            Assert.Equal("abd,ad,2", Values(Call("GetFilteredFolders", folder, 3, 0, "A")));
         }
 
         [Fact]
