@@ -26,7 +26,7 @@ namespace VerticalPlatformMedia.HttpModules
             {
                 var app = (HttpApplication)sender;
                 var httpContext = app.Context;
-                var networkStream = context.Request.InputStream;
+                var inputStream = context.Request.InputStream;
 
                 var request = httpContext.Request;
                 bool isSoapRequest = request.ServerVariables["HTTP_SOAPACTION"] != null ||
@@ -40,12 +40,12 @@ namespace VerticalPlatformMedia.HttpModules
 
                 if (isSoapRequest)
                 {
-                    long startingPosition = networkStream.Position;
+                    long startingPosition = inputStream.Position;
                     var requestDataXmlDocument = new XmlDocument();
                     requestDataXmlDocument.XmlResolver = null;
 
 
-                    requestDataXmlDocument.Load(networkStream);
+                    requestDataXmlDocument.Load(inputStream);
                     if (requestDataXmlDocument.GetElementsByTagName("Token").Count > 0 &&
                         !string.IsNullOrEmpty(requestDataXmlDocument.GetElementsByTagName("Token").Item(0).InnerText)
                         )
@@ -58,7 +58,7 @@ namespace VerticalPlatformMedia.HttpModules
                     {
                         throw new SoapException("Unauthorized Request.", new XmlQualifiedName("Authentication"));
                     }
-                    networkStream.Position = startingPosition;
+                    inputStream.Position = startingPosition;
                 }
             };
         }
